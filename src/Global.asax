@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="Mailias.UI.Web.MvcApplication" Language="C#" %>
