@@ -120,7 +120,7 @@ namespace Mailias.UI.Web.Controllers
             {
                 if (this._currentUserName == null)
                 {
-                    this._currentUserName = Request.LogonUserIdentity.Name;
+                    this._currentUserName = User.Identity.Name;
                 }
 
                 return this._currentUserName;
