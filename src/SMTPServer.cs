@@ -144,7 +144,7 @@ namespace Mailias.UI.Web
                         state.sb = new StringBuilder();
                 }
 
-                if (content.IndexOf("QUIT\r\n") > -1)
+                if (content.ToLower().IndexOf("quit\r\n") > -1)
                 {
                     Send(handler, "221 goodbye");
                     ShutdownCallback(ar);
@@ -187,7 +187,7 @@ namespace Mailias.UI.Web
                     if(readingHeader)
                         headersSB.Add(line);
                     else
-                        bodySB.AppendLine(line);
+                        bodySB.Append(line).Append("\r\n");
                 }
                 state.MailMessage.Headers.AddRange(headersSB);
                 state.MailMessage.Body = bodySB.ToString();
@@ -387,8 +387,8 @@ namespace Mailias.UI.Web
                     message.CreatedOn = DateTime.Now;
 
                 message.Body = message.Body.Replace("=\r\n", "");
-                message.Body = message.Body.Replace("=0A", "\r");
-                message.Body = message.Body.Replace("=0D", "\n");
+                message.Body = message.Body.Replace("=0A", "\n");
+                message.Body = message.Body.Replace("=0D", "\r");
                 message.Body = message.Body.Replace("=3D", "=");
 
                 session.Store(message);
@@ -408,7 +408,11 @@ namespace Mailias.UI.Web
 
                 subscribers.AsParallel().ForAll(subscription =>
                                                 {
-
+                                                    using (var client = new SmtpClient())
+                                                    {
+                                                        client.Send(new MailMessage(message.From, subscription.RealEmailAddress,
+                                                                                    message.GetSubject(), message.Body));
+                                                    }
                                                 }
                     );
             }
