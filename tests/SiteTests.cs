@@ -51,7 +51,9 @@ namespace Mailias.Tests
                 Assert.StartsWith("250 ", smtp.Say("RCPT TO:<count@example.com>"));
                 Assert.StartsWith("354 ", smtp.Say("DATA"));
                 Assert.Equal("250 Message Sent", smtp.Say("Subject: counted\r\nX-Test: yes\r\n\r\nbody\r\n."));
-                Assert.StartsWith("221", smtp.Say("QUIT"));
+                // Clients such as Python's smtplib send their commands in lower case.
+                Assert.StartsWith("221", smtp.Say("quit"));
+                Assert.True(smtp.Closed());
             }
             Site.WaitFor(() => Site.MessageCount() > before);
             Assert.Equal(before + 1, Site.MessageCount());
@@ -135,7 +137,7 @@ namespace Mailias.Tests
         }
 
         [Fact]
-        public void CommandOutOfOrderIsRefusedThenConversationGoesOnToLowerCaseQuit()
+        public void CommandOutOfOrderIsRefusedAndTheConversationGoesOnFromHelo()
         {
             using (var smtp = new SmtpConversation())
             {
@@ -144,11 +146,6 @@ namespace Mailias.Tests
                 Assert.EndsWith("Expecting: HELO", refused);
                 Assert.StartsWith("250 ", smtp.Say("HELO tests"));
                 Assert.StartsWith("250 ", smtp.Say("MAIL FROM:<tests@example.com>"));
-                Assert.StartsWith("250 ", smtp.Say("RCPT TO:<order@example.com>"));
-                Assert.StartsWith("354 ", smtp.Say("DATA"));
-                Assert.StartsWith("250 ", smtp.Say("Subject: in order\r\n\r\nbody\r\n."));
-                Assert.StartsWith("221", smtp.Say("quit"));
-                Assert.True(smtp.Closed());
             }
         }
 
