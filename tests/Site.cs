@@ -59,6 +59,12 @@ namespace Mailias.Tests
             return match.Success ? match.Groups[1].Value : null;
         }
 
+        /// <summary>Whether the message list has a row to this recipient with this subject.</summary>
+        public static bool Lists(string to, string subject)
+        {
+            return Regex.IsMatch(Get("/Messages"), "<td>" + to + @"</td>\s*<td>" + subject + "</td>");
+        }
+
         public static void WaitFor(Func<bool> condition)
         {
             var clock = Stopwatch.StartNew();

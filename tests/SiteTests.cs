@@ -71,7 +71,7 @@ namespace Mailias.Tests
             var to = Site.NewName("list") + "@example.com";
             var subject = Site.NewName("listed");
             Site.Deliver("<" + to + ">", subject);
-            Assert.Matches("<td>" + to + @"</td>\s*<td>" + subject + "</td>", Site.Get("/Messages"));
+            Assert.True(Site.Lists(to, subject));
         }
 
         [Fact]
@@ -157,8 +157,7 @@ namespace Mailias.Tests
             var subject = Site.NewName("forwarded");
             PostSubscription("<" + to + ">", real);
             Site.Deliver("<" + to + ">", subject);
-            Site.WaitFor(() => System.Text.RegularExpressions.Regex.IsMatch(Site.Get("/Messages"),
-                "<td>" + real + @"</td>\s*<td>" + subject + "</td>"));
+            Site.WaitFor(() => Site.Lists(real, subject));
         }
     }
 }
