@@ -46,8 +46,9 @@ namespace Mailias.UI.Web
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                logger.Error(ex, "The SMTP server could not listen on {0}", ipEndPoint);
             }
 
         }
@@ -136,6 +137,10 @@ namespace Mailias.UI.Web
                         case StateObject.ConversationSteps.EoD:
                             HandleSMTPEoD(state, handler, content);
                             break;
+                        case StateObject.ConversationSteps.QUIT:
+                            if (!content.ToLower().StartsWith("quit\r\n"))
+                                Send(handler, "500 Syntax Error, command unrecognized - Expecting: QUIT\r\n");
+                            break;
                     }
 
 
@@ -144,15 +149,19 @@ namespace Mailias.UI.Web
                         state.sb = new StringBuilder();
                 }
 
-                if (content.ToLower().IndexOf("quit\r\n") > -1)
+                if (content.ToLower().StartsWith("quit\r\n"))
                 {
-                    Send(handler, "221 goodbye");
+                    Send(handler, "221 goodbye\r\n");
                     ShutdownCallback(ar);
                     return;
                 }
                 // Not all data received. Get more.  
                 handler.BeginReceive(state.buffer, 0, 1024, 0,
                     new AsyncCallback(BeginConversationCallback), state);
+            }
+            else
+            {
+                ShutdownCallback(ar);
             }
         }
 

@@ -51,6 +51,8 @@ namespace Mailias.Tests
                 Assert.StartsWith("250 ", smtp.Say("RCPT TO:<count@example.com>"));
                 Assert.StartsWith("354 ", smtp.Say("DATA"));
                 Assert.Equal("250 Message Sent", smtp.Say("Subject: counted\r\nX-Test: yes\r\n\r\nbody\r\n."));
+                // One mail a conversation: a second MAIL FROM is refused, not left unanswered.
+                Assert.EndsWith("Expecting: QUIT", smtp.Say("MAIL FROM:<tests@example.com>"));
                 // Clients such as Python's smtplib send their commands in lower case.
                 Assert.StartsWith("221", smtp.Say("quit"));
                 Assert.True(smtp.Closed());
