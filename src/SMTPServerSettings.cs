@@ -33,8 +33,9 @@ namespace Mailias.UI.Web
             var smtpConfiguration = (NameValueCollection) ConfigurationManager.GetSection("MailiasSmtpServer");
             var address = smtpConfiguration["address"].ToString();
             var portValue = smtpConfiguration["port"].ToString();
-            var portNumber = 8025;
-            int.TryParse(portValue, out portNumber);
+            int portNumber;
+            if (!int.TryParse(portValue, out portNumber))
+                portNumber = 8025;
             _ipAddress = this.ConvertStringToIPAddress(address);
             this.Port = portNumber;
         }
