@@ -76,6 +76,7 @@ namespace Mailias.UI.Web.Controllers
                                 message = DocumentSession.Load<Message>(id);
                             });
 
+            if (message == null) return HttpNotFound();
 
             ViewBag.ToAddress = message.To;
             ViewBag.SubscriberEmail = userEmailAddress;
@@ -150,7 +151,7 @@ namespace Mailias.UI.Web.Controllers
         {
             var adConfiguration = (NameValueCollection)ConfigurationManager.GetSection("ActiveDirectorySettings");
             var emailPropertyName = adConfiguration[EmailPropertyNameKey]; //Typical configurable value to support multi-tenant indentify mgmt systems. 
-            var domainName = Environment.UserName;
+            var domainName = username.Substring(username.LastIndexOf('\\') + 1);
             var ldapName = Environment.UserDomainName;
 
             string ldapPathFormat = "LDAP://{0}.{1}/DC={0}, DC={1}";
@@ -172,9 +173,10 @@ namespace Mailias.UI.Web.Controllers
 
 
 
-                var result = searchResult.GetDirectoryEntry();
-
-                return result != null ? result.Properties[emailPropertyName].Value.ToString() : string.Empty;
+                using (var result = searchResult.GetDirectoryEntry())
+                {
+                    return result != null ? result.Properties[emailPropertyName].Value.ToString() : string.Empty;
+                }
             }
             catch (Exception)
             {
