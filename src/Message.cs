@@ -28,7 +28,7 @@ namespace Mailias.UI.Web
 	    {
 	        if (Headers != null)
 	        {
-	            var subject = Headers.SingleOrDefault(h => h.ToLower().StartsWith("subject:"));
+	            var subject = Headers.FirstOrDefault(h => h.ToLower().StartsWith("subject:"));
 	            if (!string.IsNullOrEmpty(subject))
 	            {
 	                return subject.Substring(subject.IndexOf(":") + 1).Trim();
