@@ -114,6 +114,7 @@ namespace Mailias.UI.Web
             {
                 state.sb.Append(Encoding.ASCII.GetString(state.buffer, 0, bytesRead));
                 content = state.sb.ToString();
+                var isQuit = content.ToLower().StartsWith("quit\r\n");
 
 
                 if (content.EndsWith("\r\n"))
@@ -138,7 +139,7 @@ namespace Mailias.UI.Web
                             HandleSMTPEoD(state, handler, content);
                             break;
                         case StateObject.ConversationSteps.QUIT:
-                            if (!content.ToLower().StartsWith("quit\r\n"))
+                            if (!isQuit)
                                 Send(handler, "500 Syntax Error, command unrecognized - Expecting: QUIT\r\n");
                             break;
                     }
@@ -149,7 +150,7 @@ namespace Mailias.UI.Web
                         state.sb = new StringBuilder();
                 }
 
-                if (content.ToLower().StartsWith("quit\r\n"))
+                if (isQuit)
                 {
                     Send(handler, "221 goodbye\r\n");
                     ShutdownCallback(ar);
