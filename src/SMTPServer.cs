@@ -75,7 +75,7 @@ namespace Mailias.UI.Web
             Send(handler, string.Format("220 {0} ESMTP Mailias 1.0.0; {1}\r\n", state.ServerName, DateTime.Now.ToUniversalTime()));
             state.NextStepInConversation = StateObject.ConversationSteps.HELO;
 
-            handler.BeginReceive(state.buffer, 0, 1024, 0, new AsyncCallback(BeginConversationCallback), state);
+            handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(BeginConversationCallback), state);
 
 
 
@@ -157,7 +157,7 @@ namespace Mailias.UI.Web
                     return;
                 }
                 // Not all data received. Get more.  
-                handler.BeginReceive(state.buffer, 0, 1024, 0,
+                handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0,
                     new AsyncCallback(BeginConversationCallback), state);
             }
             else
