@@ -185,7 +185,7 @@ namespace Mailias.UI.Web
 
                 headerAndBody = content.Split(new[] { "\r\n" }, StringSplitOptions.None);
                 var readingHeader = true;
-                var headersSB = new List<string>();
+                var headers = new List<string>();
                 var bodySB = new StringBuilder();
                 foreach (string line in headerAndBody)
                 {
@@ -195,11 +195,11 @@ namespace Mailias.UI.Web
                         continue;
                     }
                     if(readingHeader)
-                        headersSB.Add(line);
+                        headers.Add(line);
                     else
                         bodySB.Append(line).Append("\r\n");
                 }
-                state.MailMessage.Headers.AddRange(headersSB);
+                state.MailMessage.Headers.AddRange(headers);
                 state.MailMessage.Body = bodySB.ToString();
 
                 // Strip out the end of body marker.
