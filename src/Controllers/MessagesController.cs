@@ -151,7 +151,7 @@ namespace Mailias.UI.Web.Controllers
         {
             var adConfiguration = (NameValueCollection)ConfigurationManager.GetSection("ActiveDirectorySettings");
             var emailPropertyName = adConfiguration[EmailPropertyNameKey]; //Typical configurable value to support multi-tenant indentify mgmt systems. 
-            var domainName = username.Substring(username.LastIndexOf('\\') + 1);
+            var accountName = username.Substring(username.LastIndexOf('\\') + 1);
             var ldapName = Environment.UserDomainName;
 
             string ldapPathFormat = "LDAP://{0}.{1}/DC={0}, DC={1}";
@@ -166,7 +166,7 @@ namespace Mailias.UI.Web.Controllers
                 {
                     using (DirectorySearcher ds = new DirectorySearcher(directoryEntry))
                     {
-                        ds.Filter = string.Format(filter, domainName);
+                        ds.Filter = string.Format(filter, accountName);
                         searchResult = ds.FindOne();
                     }
                 }
