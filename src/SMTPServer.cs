@@ -96,16 +96,14 @@ namespace Mailias.UI.Web
             String content = String.Empty;
             var state = (StateObject)ar.AsyncState;
             var handler = state.workSocket;
-            var isConnected = handler.Connected;
             var bytesRead =0;
             try
             {
                bytesRead = handler.EndReceive(ar);
 
             }
-            catch (SocketException ex)
+            catch (SocketException)
             {
-                var errorCode = ex.SocketErrorCode;
                 ShutdownCallback(ar);
             }
             
@@ -356,7 +354,7 @@ namespace Mailias.UI.Web
                 Socket handler = (Socket)ar.AsyncState;
 
                 // Complete sending the data to the remote device.  
-                int bytesSent = handler.EndSend(ar);
+                handler.EndSend(ar);
 
             }
             catch (Exception)

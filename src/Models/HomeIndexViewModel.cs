@@ -1,5 +1,3 @@
-using System.Collections.Specialized;
-using System.Configuration;
 using System.Linq;
 using Raven.Client;
 
@@ -25,8 +23,6 @@ namespace Mailias.UI.Web.Models
                                 Message =
                                     "This tool is used to provide SMTP services to a development team without sending SMTP mail to the internet."
                             };
-
-            var smtpConfiguration = (NameValueCollection) ConfigurationManager.GetSection("MailiasSmtpServer");
 
             return model;
         }
