@@ -112,7 +112,7 @@ namespace Mailias.UI.Web
             {
                 state.sb.Append(Encoding.ASCII.GetString(state.buffer, 0, bytesRead));
                 content = state.sb.ToString();
-                var isQuit = content.ToLower().StartsWith("quit\r\n");
+                var isQuit = content.StartsWith("quit\r\n", StringComparison.OrdinalIgnoreCase);
 
 
                 if (content.EndsWith("\r\n"))
