@@ -104,7 +104,7 @@ namespace Mailias.UI.Web
             }
             catch (SocketException)
             {
-                ShutdownCallback(ar);
+                // bytesRead stays 0: the socket is shut down below.
             }
             
 
